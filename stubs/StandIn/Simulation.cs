@@ -36,6 +36,14 @@ namespace StandIn
             return found;
         }
 
+        /// <summary>A script gets Start before any other message of the loop.</summary>
+        internal static void EnsureStarted(MonoBehaviour b)
+        {
+            if (b && b.awoken && !b.started) { b.started = true; Send(b, "Start"); }
+        }
+
+        internal static bool Started(MonoBehaviour b) { EnsureStarted(b); return b; }
+
         internal static void ScheduleDestroy(Object obj, float at) => pendingDestroys.Add((obj, at));
         internal static void Later(Object owner, float at, Action action) => timers.Add((owner, at, action));
 
@@ -52,7 +60,7 @@ namespace StandIn
             Time.frameCount++;
             foreach (MonoBehaviour b in LiveScripts())
             {
-                if (b && !b.started && b.enabled) { b.started = true; Send(b, "Start"); }
+                if (b.enabled) EnsureStarted(b);
             }
             Run("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
@@ -75,7 +83,8 @@ namespace StandIn
             foreach (MonoBehaviour b in LiveScripts())
             {
                 if (!b || !b.enabled || !b.gameObject.activeInHierarchy) continue;
-                if (!b.started) { b.started = true; Send(b, "Start"); if (!b) continue; }
+                EnsureStarted(b);
+                if (!b) continue;
                 Send(b, message);
             }
         }

@@ -253,7 +253,7 @@ namespace UnityEngine
             if (rb) targets.Add(rb.gameObject);
             foreach (GameObject go in targets)
                 foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
-                    if (mb && mb.enabled) StandIn.Simulation.Send(mb, message, collision != null ? (object)new Collision { collider = other, relativeVelocity = collision.relativeVelocity } : other);
+                    if (mb && mb.enabled && StandIn.Simulation.Started(mb)) StandIn.Simulation.Send(mb, message, collision != null ? (object)new Collision { collider = other, relativeVelocity = collision.relativeVelocity } : other);
         }
     }
 }
