@@ -237,6 +237,7 @@ namespace StandIn
             GameObject hurtBox = Child(body, "HurtBox", typeof(SphereCollider), typeof(HurtBox));
             hurtBox.layer = LayerIndex.entityPrecise.intVal;
             hurtBox.GetComponent<SphereCollider>().radius = 1f;
+            hurtBox.GetComponent<SphereCollider>().isTrigger = true;
             hurtBox.GetComponent<HurtBox>().healthComponent = body.GetComponent<HealthComponent>();
             return body;
         }
