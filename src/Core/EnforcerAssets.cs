@@ -797,6 +797,8 @@ namespace EnforcerAlts.Core
             Object.DontDestroyOnLoad(attachment);
 
             GameObject shield = Object.Instantiate(shieldPrefab, attachment.transform);
+            // BulwarkShieldVisual scales the child it finds under this name.
+            shield.name = "MeshHolder";
             shield.transform.localPosition = Vector3.zero;
             shield.transform.localRotation = Quaternion.identity;
             shield.transform.localScale = Vector3.one;
