@@ -212,7 +212,6 @@ namespace EntityStates.Enforcer
     public class ProtectAndServeActivate : GenericCharacterMain
     {
         private SkillTransformationController transformation;
-        private bool released;
 
         public override void OnEnter() => On.EntityStates.Enforcer.ProtectAndServeActivate.RunOnEnter(this, s => s.OnEnterOriginal());
         public override void OnExit() => On.EntityStates.Enforcer.ProtectAndServeActivate.RunOnExit(this, s => s.OnExitOriginal());
@@ -237,10 +236,7 @@ namespace EntityStates.Enforcer
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            GenericSkill secondary = skillLocator ? skillLocator.secondary : null;
-            bool down = inputBank && inputBank.skill2.down;
-            if (!down) released = true;
-            if (released && inputBank && inputBank.skill2.justPressed) outer.SetNextState(new ProtectAndServeDeactivate());
+            if (inputBank && inputBank.skill2.justPressed) outer.SetNextState(new ProtectAndServeDeactivate());
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;

@@ -118,8 +118,9 @@ namespace RoR2
             body.master = this;
             body.isPlayerControlled = isPlayer;
             instance.GetComponent<TeamComponent>().teamIndex = teamIndex;
+            // The loadout's variant, or the family's default, is assigned once the body knows its master.
             foreach (GenericSkill slot in instance.GetComponents<GenericSkill>())
-                if (slot.skillFamily && loadout.TryGetValue(slot.skillFamily, out Skills.SkillDef chosen)) slot.SetBaseSkill(chosen);
+                if (slot.skillFamily) slot.SetBaseSkill(loadout.TryGetValue(slot.skillFamily, out Skills.SkillDef chosen) ? chosen : slot.skillFamily.defaultSkillDef);
             body.RecalculateStats();
             body.healthComponent.health = body.maxHealth;
             return body;

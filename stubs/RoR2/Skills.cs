@@ -167,7 +167,6 @@ namespace RoR2
         private void Awake()
         {
             characterBody = GetComponent<CharacterBody>();
-            if (skillFamily && skillFamily.defaultSkillDef) SetBaseSkill(skillFamily.defaultSkillDef);
         }
 
         public void SetBaseSkill(SkillDef def)
