@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen }
 
     public struct SerializableEntityStateType
     {
@@ -35,9 +35,7 @@ namespace EntityStates
         public InputBankTest inputBank => Get<InputBankTest>();
         public SkillLocator skillLocator => Get<SkillLocator>();
         public TeamComponent teamComponent => Get<TeamComponent>();
-        public HealthComponent healthComponent => Get<HealthComponent>();
         public ModelLocator modelLocator => Get<ModelLocator>();
-        public Rigidbody rigidbody => Get<Rigidbody>();
         public bool isAuthority => true;
         private T Get<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
 
@@ -62,8 +60,6 @@ namespace EntityStates
             return locator ? locator.FindChild(childName) : null;
         }
 
-        public void PlayAnimation(string layerName, string animationStateName) =>
-            PlayAnimation(layerName, Animator.StringToHash(animationStateName), 0, 0f);
         public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) =>
             PlayAnimation(layerName, Animator.StringToHash(animationStateName), Animator.StringToHash(playbackRateParam), duration);
         public void PlayAnimation(string layerName, int animationStateHash, int playbackRateParamHash, float duration)
@@ -74,8 +70,6 @@ namespace EntityStates
             if (playbackRateParamHash != 0) animator.SetFloat(playbackRateParamHash, duration > 0f ? 1f / duration : 1f);
             animator.Play(animationStateHash, layer, 0f);
         }
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) =>
-            PlayAnimation(layerName, animationStateName);
     }
 
     public class BaseState : EntityState
@@ -106,7 +100,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        public bool IsKeyDownAuthority() => activatorSkillSlot && inputBank && inputBank.ButtonFor(activatorSkillSlot).down;
     }
 
     public class BaseCharacterMain : BaseState { }
@@ -359,8 +352,6 @@ namespace RoR2
             last?.OnExit();
         }
 
-        public bool HasPendingState() => nextState != null;
-
         public void SetNextState(EntityStates.EntityState newState)
         {
             newState.outer = this;
@@ -401,7 +392,6 @@ namespace RoR2
         /// <summary>The game's state configuration: field values given to every new state of that type.</summary>
         public static void SetConfiguration(Type stateType, Dictionary<string, object> values) { configurations[stateType] = values; }
         public static void Register(IEnumerable<Type> types) => registered.UnionWith(types);
-        public static bool IsRegistered(Type type) => registered.Contains(type);
         public static IEnumerable<Type> allStateTypes => registered;
 
         public static EntityStates.EntityState InstantiateState(Type stateType)

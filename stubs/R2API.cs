@@ -87,7 +87,7 @@ namespace R2API
         }
     }
 
-    public enum ModdedProcType { Invalid = -1 }
+    public enum ModdedProcType { }
 
     public static class ProcTypeAPI
     {
@@ -99,9 +99,6 @@ namespace R2API
         {
             if (procType >= 0) mask.moddedMask |= 1UL << (int)procType;
         }
-
-        public static bool HasModdedProc(ProcChainMask mask, ModdedProcType procType) =>
-            procType >= 0 && (mask.moddedMask & (1UL << (int)procType)) != 0;
     }
 }
 
@@ -130,7 +127,6 @@ namespace R2API.AddressReferencedAssets
     {
         public string Address { get; }
         public AddressReferencedPrefab(string address) { Address = address; }
-        public GameObject Asset => LoadAssetNow();
         public GameObject LoadAssetNow() => StandIn.Assets.Find<GameObject>(Address);
     }
 }

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2 }
 
     public class TeamComponent : MonoBehaviour { public TeamIndex teamIndex; }
 
@@ -46,15 +46,9 @@ namespace RoR2
     public class InputBankTest : MonoBehaviour
     {
         public Vector3 aimDirection = Vector3.forward, moveVector;
-        public InputButtonState skill1, skill2, skill3, skill4, sprint, jump;
+        public InputButtonState skill1, skill2, skill3, skill4;
         public Vector3 aimOrigin => transform.position + Vector3.up * 0.5f;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public InputButtonState ButtonFor(GenericSkill slot)
-        {
-            SkillLocator locator = GetComponent<SkillLocator>();
-            if (!locator) return default;
-            return slot == locator.primary ? skill1 : slot == locator.secondary ? skill2 : slot == locator.utility ? skill3 : slot == locator.special ? skill4 : default;
-        }
     }
 
     /// <summary>Walks toward moveDirection, falls under gravity and stands on the world (layer world).</summary>
@@ -159,7 +153,6 @@ namespace RoR2
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public Inventory inventory => master ? master.inventory : null;
         public Vector3 corePosition => transform.position;

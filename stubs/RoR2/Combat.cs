@@ -11,10 +11,9 @@ using Object = UnityEngine.Object;
 namespace RoR2
 {
     [Flags]
-    public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, Stun1s = 32 }
+    public enum DamageType : uint { Generic = 0 }
     public enum DamageTypeExtended : uint { Generic = 0 }
-    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
-    public enum DamageColorIndex { Default }
+    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Special = 8 }
     public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
 
     public struct DamageTypeCombo
@@ -44,7 +43,6 @@ namespace RoR2
         public bool crit, rejected;
         public ProcChainMask procChainMask;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class DotController { public enum DotIndex { None = -1 } }
@@ -146,7 +144,6 @@ namespace RoR2
             public Collider collider;
             public HurtBox hitHurtBox;
             public GameObject entityObject;
-            public bool isSniperHit;
         }
 
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
@@ -255,7 +252,7 @@ namespace RoR2
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
+        public enum FalloffModel { None, Linear }
 
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex;

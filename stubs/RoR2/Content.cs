@@ -10,10 +10,7 @@ using UnityEngine;
 
 namespace HG
 {
-    public static class ArrayUtils
-    {
-        public static void ArrayAppend<T>(ref T[] array, T value) { Array.Resize(ref array, array.Length + 1); array[array.Length - 1] = value; }
-    }
+    public static class ArrayUtils { }
 }
 
 namespace RoR2
@@ -74,7 +71,7 @@ namespace RoR2
 
     public class SurvivorDef : ScriptableObject
     {
-        public GameObject bodyPrefab, displayPrefab;
+        public GameObject bodyPrefab;
         public string displayNameToken;
     }
 
@@ -101,7 +98,6 @@ namespace RoR2.ContentManagement
         private readonly List<T> items = new List<T>();
         public void Add(T[] assets) => items.AddRange(assets);
         public int Length => items.Count;
-        public T this[int i] => items[i];
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -210,7 +206,6 @@ namespace RoR2.Projectile
         public float damage, force;
         public bool crit;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     /// <summary>Sends the rigidbody forward at desiredForwardSpeed and ends the projectile after its lifetime.</summary>
@@ -245,7 +240,7 @@ namespace RoR2.Projectile
 
     public struct FireProjectileInfo
     {
-        public GameObject projectilePrefab, owner, target;
+        public GameObject projectilePrefab, owner;
         public Vector3 position;
         public Quaternion rotation;
         public float damage, force;

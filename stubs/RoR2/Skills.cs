@@ -94,7 +94,6 @@ namespace RoR2.Skills
         private static readonly List<SkillFamily> families = new List<SkillFamily>();
         private static readonly List<SkillDef> defs = new List<SkillDef>();
         public static IEnumerable<SkillFamily> allSkillFamilies => families;
-        public static IEnumerable<SkillDef> allSkillDefs => defs;
 
         /// <summary>The game's catalog init: the families of every body, the defs of every pack.</summary>
         public static void Init(IEnumerable<SkillFamily> skillFamilies, IEnumerable<SkillDef> skillDefs)
@@ -143,7 +142,7 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Network, Contextual }
+        public enum SkillOverridePriority { Default, Loadout, Upgrade }
 
         public string skillName;
         public SkillFamily skillFamily;
@@ -205,7 +204,6 @@ namespace RoR2
 
         public void SetBlockedCooldownSkillState(bool blocked) { isCooldownBlocked = blocked; }
 
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
 
         public bool ExecuteIfReady()
@@ -215,10 +213,7 @@ namespace RoR2
             return true;
         }
 
-        public void AddOneStock() => AddStocks(1);
         public void AddStocks(int count) { stock = Mathf.Min(maxStock, stock + count); }
-        public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
 
         private void FixedUpdate() => RunRecharge(Time.fixedDeltaTime);
 
@@ -245,7 +240,5 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary, secondary, utility, special, passive;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
     }
 }

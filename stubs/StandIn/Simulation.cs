@@ -13,7 +13,6 @@ namespace StandIn
     {
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly List<(Object obj, float at)> pendingDestroys = new List<(Object, float)>();
-        private static readonly List<(Object owner, float at, Action action)> timers = new List<(Object, float, Action)>();
 
         /// <summary>Calls a script message by name, as the engine does, private or public.</summary>
         public static void Send(MonoBehaviour target, string message, params object[] args)
@@ -45,7 +44,6 @@ namespace StandIn
         internal static bool Started(MonoBehaviour b) { EnsureStarted(b); return b; }
 
         internal static void ScheduleDestroy(Object obj, float at) => pendingDestroys.Add((obj, at));
-        internal static void Later(Object owner, float at, Action action) => timers.Add((owner, at, action));
 
         private static IEnumerable<MonoBehaviour> LiveScripts() =>
             GameObject.all.ToArray().Where(g => g && g.activeInHierarchy)
@@ -66,11 +64,6 @@ namespace StandIn
             Physics.Simulate(Time.fixedDeltaTime);
             Run("Update");
             Run("LateUpdate");
-            foreach (var timer in timers.Where(t => t.at <= Time.time + 1e-4f).ToArray())
-            {
-                timers.Remove(timer);
-                if (timer.owner) timer.action();
-            }
             foreach (var pending in pendingDestroys.Where(p => p.at <= Time.time + 1e-4f).ToArray())
             {
                 pendingDestroys.Remove(pending);
@@ -102,7 +95,6 @@ namespace StandIn
             foreach (GameObject go in GameObject.all.ToArray())
                 if (go && go.transform.parent == null && !go.persistent) Object.DestroyImmediate(go);
             pendingDestroys.RemoveAll(p => !p.obj);
-            timers.RemoveAll(t => !t.owner);
             Physics.ForgetContacts();
         }
     }

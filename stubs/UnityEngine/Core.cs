@@ -17,11 +17,7 @@ namespace UnityEngine
     public class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type t0) { m_Type0 = t0; }
-        public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
     }
-
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -29,7 +25,6 @@ namespace UnityEngine
         private readonly int instanceId = ++nextId;
         private string objectName = "";
         internal bool destroyed;
-        public HideFlags hideFlags;
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public int GetInstanceID() => instanceId;
@@ -66,12 +61,9 @@ namespace UnityEngine
             if (go) go.transform.root.gameObject.persistent = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, (position, rotation));
 
         private static Object Clone(Object original, Transform parent, (Vector3, Quaternion)? place)
         {
@@ -111,14 +103,11 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T { name = "" };
-        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t);
     }
 
     public class GameObject : Object
@@ -131,7 +120,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
         public GameObject(string name, params Type[] types) : this(name, false)
         {
@@ -150,10 +138,8 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && !constructing &&
             (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => default;
 
         public void SetActive(bool value)
         {
@@ -190,7 +176,6 @@ namespace UnityEngine
                 if (c && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !o); }
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -300,8 +285,6 @@ namespace UnityEngine
         }
     }
 
-    public struct Scene { }
-
     public class Component : Object
     {
         private GameObject owner;
@@ -309,15 +292,10 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
-        public string tag => owner.tag;
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type t) => owner.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => owner.TryGetComponent(out c);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 
         internal override void DestroyNow()
@@ -342,7 +320,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && gameObject) mb.SyncActivation(gameObject.activeInHierarchy);
             }
         }
-        public bool isActiveAndEnabled => enabledFlag && gameObject && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -375,9 +352,6 @@ namespace UnityEngine
             if (onEnabledCalled) { onEnabledCalled = false; StandIn.Simulation.Send(this, "OnDisable"); }
             if (awoken) StandIn.Simulation.Send(this, "OnDestroy");
         }
-
-        public void Invoke(string methodName, float time) =>
-            StandIn.Simulation.Later(this, Time.time + time, () => StandIn.Simulation.Send(this, methodName));
     }
 
     public class Transform : Component, IEnumerable
@@ -394,7 +368,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation;
@@ -428,8 +401,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform ? Vector3.Scale(parentTransform.lossyScale, localScale) : localScale;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -442,23 +413,13 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public void Rotate(Vector3 eulers) { localRotation = localRotation * Quaternion.Euler(eulers); }
     }
 
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float fixedTime => time;
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
     }
 }

@@ -12,18 +12,9 @@ namespace UnityEngine.Networking
         public static void Spawn(GameObject obj) { }
     }
 
-    public static class NetworkClient { public static bool active => true; }
-
-    public class NetworkBehaviour : MonoBehaviour
-    {
-        public bool hasAuthority => true;
-        public bool isServer => true;
-    }
-
     public class NetworkIdentity : MonoBehaviour
     {
         public bool localPlayerAuthority;
-        public bool serverOnly;
     }
 
     public class NetworkTransform : MonoBehaviour { }
@@ -33,18 +24,12 @@ namespace UnityEngine.Networking
     {
         internal readonly Queue<object> values = new Queue<object>();
         public void Write(Vector3 value) => values.Enqueue(value);
-        public void Write(float value) => values.Enqueue(value);
-        public void Write(int value) => values.Enqueue(value);
-        public NetworkReader ToReader() => new NetworkReader(values);
     }
 
     public class NetworkReader
     {
         private readonly Queue<object> values;
-        internal NetworkReader(Queue<object> values) { this.values = values; }
         public Vector3 ReadVector3() => (Vector3)values.Dequeue();
-        public float ReadSingle() => (float)values.Dequeue();
-        public int ReadInt32() => (int)values.Dequeue();
     }
 }
 
@@ -53,7 +38,6 @@ namespace UnityEngine.AddressableAssets
     public struct AsyncOperationHandle<T>
     {
         public T Result { get; internal set; }
-        public bool IsDone => true;
         public T WaitForCompletion() => Result;
     }
 
@@ -67,17 +51,11 @@ namespace UnityEngine.AddressableAssets
     {
         public string AssetGUID { get; }
         public AssetReference(string guid) { AssetGUID = guid; }
-        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
     }
 
     public class AssetReferenceT<T> : AssetReference where T : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-    }
-
-    public class AssetReferenceGameObject : AssetReferenceT<GameObject>
-    {
-        public AssetReferenceGameObject(string guid) : base(guid) { }
     }
 }
 

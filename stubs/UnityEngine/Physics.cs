@@ -8,24 +8,20 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum CollisionDetectionMode { Discrete, Continuous }
+    public enum ForceMode { Force, Impulse, VelocityChange }
 
     public struct RaycastHit
     {
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public class Collision
     {
         public Collider collider;
         public Vector3 relativeVelocity;
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public abstract class Collider : Component
@@ -109,10 +105,9 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity, angularVelocity;
-        public bool useGravity = true, isKinematic, freezeRotation, detectCollisions = true;
-        public float mass = 1f, drag, angularDrag;
+        public bool useGravity = true, isKinematic, freezeRotation;
+        public float mass = 1f, drag;
         public CollisionDetectionMode collisionDetectionMode;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (mode == ForceMode.Impulse) velocity += force / Mathf.Max(0.0001f, mass);

@@ -9,11 +9,11 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Point, Bilinear }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -183,7 +183,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader;
@@ -194,15 +193,12 @@ namespace UnityEngine
         public Material(params string[] colorProperties) { foreach (string p in colorProperties) colors[p] = Color.white; }
         public bool HasProperty(string name) => colors.ContainsKey(name);
         public void SetColor(string name, Color value) { colors[name] = value; }
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.clear;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     }
 
     public class Renderer : Component
     {
         public bool enabled = true;
         public Material sharedMaterial;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -215,17 +211,13 @@ namespace UnityEngine
         public Color startColor, endColor;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public Vector3 GetPosition(int index) => points[index];
     }
-
-    public class Light : Behaviour { public float intensity = 1f; public float range = 10f; public Color color = Color.white; }
 
     public class ParticleSystem : Component
     {
         public bool looping = true, isPlaying = true;
         public MainModule main => new MainModule(this);
         public void Stop() { isPlaying = false; }
-        public void Play() { isPlaying = true; }
 
         public struct MainModule
         {
@@ -258,11 +250,8 @@ namespace UnityEngine
         public bool HasState(int layerIndex, int stateHash) =>
             layerIndex >= 0 && layerIndex < layers.Count && states.Exists(s => StringToHash(s) == stateHash);
         public void Play(int stateHash, int layer, float normalizedTime) { playedStateHash = stateHash; playedLayer = layer; playedTime = normalizedTime; }
-        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Update(float deltaTime) { }
         public void SetFloat(string name, float value) { floats[name] = value; }
         public void SetFloat(int id, float value) { floats[id.ToString()] = value; }
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
-        public void CrossFadeInFixedTime(string stateName, float duration, int layer) => Play(stateName, layer, 0f);
     }
 }
