@@ -183,7 +183,7 @@ namespace EntityStates.Enforcer
                 minSpread = minSpread, maxSpread = maxSpread, maxDistance = maxDistance, procCoefficient = procCoefficient,
                 force = force, isCrit = RollCrit(), smartCollision = useSmartCollision, muzzleName = muzzleName,
                 tracerEffectPrefab = tracerEffectPrefab, hitEffectPrefab = hitEffectPrefab,
-                stopperMask = LayerIndex.world.mask, falloffModel = BulletAttack.FalloffModel.DefaultBullet,
+                stopperMask = LayerIndex.CommonMasks.bullet, falloffModel = BulletAttack.FalloffModel.DefaultBullet,
             };
             bullet.damageType.damageSource = DamageSource.Primary;
             ModifyBullet(bullet);

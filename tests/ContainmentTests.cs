@@ -25,6 +25,7 @@ namespace EnforcerAlts.Tests
 
             // The field works for 10 s and 2.5 s of linger, then goes; the players inside keep the ward 2.5 s more.
             Do("wait 11");
+            Assert.False(Stunned(Enemy("near")));
             Assert.Single(ContainmentFieldController.active);
             Do("wait 2");
             Assert.Empty(ContainmentFieldController.active);

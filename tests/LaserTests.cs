@@ -19,6 +19,8 @@ namespace EnforcerAlts.Tests
             Assert.Equal(5000f - round * (1f + 1.02f + 1.04f), Enemy("a").healthComponent.health, 2);
             Assert.Equal(1.2f, Charge.stacks, 3);
             Assert.Equal(1, Player.GetBuffCount(Core.EnforcerAssets.LaserChargeBuff));
+            Do("wait 0.3");
+            Assert.Equal(100, Player.skillLocator.primary.stock); // 3 back per 0.24 s
         }
 
         [Fact]

@@ -26,6 +26,24 @@ namespace EnforcerAlts.Tests
         }
 
         [Fact]
+        public void WithoutAProjectilePrefabTheSlugIsAPiercingHitscan()
+        {
+            GameObject prefab = EnforcerAssets.SlugProjectilePrefab;
+            EnforcerAssets.SlugProjectilePrefab = null;
+            try
+            {
+                Do("loadout primary ENFORCERALTS_BREACHER_NAME", "spawn", "enemy a 0 0 5", "enemy b 0 0 9", "aim 0 1 9", "press secondary", "press primary");
+            }
+            finally
+            {
+                EnforcerAssets.SlugProjectilePrefab = prefab;
+            }
+            Assert.Equal(480f - Player.damage * 6f, Enemy("a").healthComponent.health, 2);
+            Assert.Equal(480f - Player.damage * 6f, Enemy("b").healthComponent.health, 2);
+            Assert.Empty(Object.FindObjectsOfType<SlugMarker>());
+        }
+
+        [Fact]
         public void LastRoundOfAFullMagazineCrits()
         {
             Do("loadout primary ENFORCERALTS_BREACHER_NAME", "spawn", "enemy a 0 0 5 2000", "aim 0 1 5", "press secondary");

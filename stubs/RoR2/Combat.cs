@@ -157,7 +157,7 @@ namespace RoR2
         public bool isCrit, smartCollision;
         public string muzzleName;
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
-        public LayerMask stopperMask = LayerIndex.world.mask;
+        public LayerMask stopperMask = LayerIndex.CommonMasks.bullet;
         public LayerMask hitMask = LayerIndex.entityPrecise.mask;
         public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
         public DamageTypeCombo damageType = DamageTypeCombo.Generic;
@@ -169,8 +169,8 @@ namespace RoR2
 
         /// <summary>
         /// Each bullet leaves in its own direction (minSpread to maxSpread degrees off the aim). The
-        /// world stops it; the first live hurtbox not the owner's within radius of its path before
-        /// that is hit.
+        /// world stops it; before that it hits the live hurtboxes (not the owner's) within radius of
+        /// its path, nearest first, until one in the stopper mask.
         /// </summary>
         public void Fire()
         {
@@ -194,7 +194,7 @@ namespace RoR2
             float reach = maxDistance;
             if (Physics.Raycast(ray, out RaycastHit wall, maxDistance, stopperMask, QueryTriggerInteraction.Ignore)) reach = wall.distance;
 
-            BulletHit? best = null;
+            var hits = new List<BulletHit>();
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 HurtBox hb = c.GetComponent<HurtBox>();
@@ -204,21 +204,21 @@ namespace RoR2
                 float along = Vector3.Dot(center - origin, dir);
                 if (along < 0f || along > reach) continue;
                 Vector3 nearest = origin + dir * along;
-                float extent = c.bounds.extents.x;
-                if ((nearest - center).magnitude > radius + extent) continue;
-                if (best.HasValue && best.Value.distance <= along) continue;
-                best = new BulletHit
+                if ((nearest - center).magnitude > radius + c.bounds.extents.x) continue;
+                hits.Add(new BulletHit
                 {
                     direction = dir, point = nearest, surfaceNormal = -dir, distance = along, collider = c,
                     hitHurtBox = hb, entityObject = hb.healthComponent.gameObject,
-                };
+                });
             }
-            if (best.HasValue)
+            // Hurtboxes in the stopper mask stop the bullet; others are pierced, nearest first.
+            foreach (BulletHit found in hits.OrderBy(h => h.distance))
             {
-                BulletHit hit = best.Value;
+                BulletHit hit = found;
                 hitCallback?.Invoke(this, ref hit);
+                if (((1 << hit.collider.gameObject.layer) & stopperMask) != 0) return;
             }
-            else if (reach < maxDistance)
+            if (reach < maxDistance)
             {
                 var hit = new BulletHit { direction = dir, point = wall.point, surfaceNormal = wall.normal, distance = reach, collider = wall.collider, entityObject = wall.collider.gameObject };
                 hitCallback?.Invoke(this, ref hit);
