@@ -191,18 +191,20 @@ namespace EnforcerAlts.Example
                 $"armor {body.armor:0.##}, move speed {body.moveSpeed:0.##}, jump power {body.jumpPower:0.##}, buffs [{buffs}]");
         }
 
+        /// <summary>Every variant of the Enforcer's families, then what Defensive Stance turns them into.</summary>
         private void Describe()
         {
             foreach (var pair in Game.EnforcerFamilies)
-            {
-                foreach (SkillFamily.Variant variant in pair.Value.variants)
-                {
-                    SkillDef def = variant.skillDef;
-                    output.WriteLine($"  [{pair.Key}] {Language.GetString(def.skillNameToken)}: {Language.GetString(def.skillDescriptionToken)}");
-                    foreach (string keyword in def.keywordTokens ?? new string[0])
-                        output.WriteLine($"      {Language.GetString(keyword)}");
-                }
-            }
+                foreach (SkillFamily.Variant variant in pair.Value.variants) Describe(pair.Key, variant.skillDef);
+            SkillTransformationController.TryFindByCustomName(Game.EnforcerBodyPrefab, "ProtectAndServe", out SkillTransformationController stance);
+            foreach (SkillTransformationController.SkillDefRelationship r in stance.transformationSkillDefs) Describe("in stance", r.overrideSkillDef);
+        }
+
+        private void Describe(string slot, SkillDef def)
+        {
+            output.WriteLine($"  [{slot}] {Language.GetString(def.skillNameToken)}: {Language.GetString(def.skillDescriptionToken)}");
+            foreach (string keyword in def.keywordTokens ?? new string[0])
+                output.WriteLine($"      {Language.GetString(keyword)}");
         }
     }
 }

@@ -14,9 +14,10 @@ namespace EnforcerAlts.Tests
         [Fact]
         public void RageTauntsEnemiesInRangeAndHardensTheUser()
         {
-            Do("loadout utility ENFORCERALTS_BULWARKRAGE_NAME", "spawn", "enemy a 0 0 5", "enemy b 10 0 0", "enemy c -20 0 5", "enemy far 0 0 40", "press utility");
+            Do("loadout utility ENFORCERALTS_BULWARKRAGE_NAME", "spawn", "enemy a 0 0 5", "enemy b 10 0 0", "enemy c -20 0 5", "enemy far 0 0 40",
+                "enemy up 0 70 5", "enemy high 0 80 5", "press utility");
             Do("wait 0.1");
-            foreach (string name in new[] { "a", "b", "c" })
+            foreach (string name in new[] { "a", "b", "c", "up" })
             {
                 CharacterBody enemy = Enemy(name);
                 Assert.True(enemy.HasBuff(DLC4Content.Buffs.TearGasBerserk));
@@ -24,17 +25,18 @@ namespace EnforcerAlts.Tests
                 Assert.Equal(Player.gameObject, enemy.master.GetComponent<BaseAI>().currentEnemy.gameObject);
             }
             Assert.False(Enemy("far").HasBuff(DLC4Content.Buffs.TearGasBerserk));
+            Assert.False(Enemy("high").HasBuff(DLC4Content.Buffs.TearGasBerserk)); // above the 75 m cylinder
             Assert.Equal(0f, Enemy("far").armor);
 
             Assert.True(Player.HasBuff(EnforcerAssets.RageBuff));
             Assert.True(Player.HasBuff(EnforcerAssets.HardeningBuff));
-            Assert.Equal(3, Player.GetBuffCount(EnforcerAssets.BulwarkRageBuff));
+            Assert.Equal(4, Player.GetBuffCount(EnforcerAssets.BulwarkRageBuff));
             Assert.Equal(7f * 1.6f, Player.moveSpeed, 3);
             Assert.Equal(15f * 1.6f, Player.jumpPower, 3);
             Assert.NotNull(Player.GetComponentInChildren<BulwarkShieldVisual>());
 
             Do("hit a 100");
-            Assert.Equal(160f - 100f * (1f - 0.10f - 3 * 0.015f), Player.healthComponent.health, 2);
+            Assert.Equal(160f - 100f * (1f - 0.10f - 4 * 0.015f), Player.healthComponent.health, 2);
 
             Do("wait 10.2");
             Assert.False(Player.HasBuff(EnforcerAssets.RageBuff));

@@ -69,7 +69,7 @@ namespace EnforcerAlts.Core
                 typeof(BreacherShot),
                 "RoR2/DLC4/Characters/Enforcer/Skills/texEnforcerTrenchbroomAltIcon.png",
                 8,
-                0.65f,
+                Config.ShotgunReloadBaseInterval.Value,
                 new[] { "ENFORCERALTS_KEYWORD_BREACHERSHOT" });
             // Holding the key keeps firing, and the cooldown starts only when the state ends.
             BreacherDef.mustKeyPress = false;
