@@ -78,16 +78,14 @@ namespace EnforcerAlts.Components
         public void GrantBreacherShot()
         {
             breacherShotPending = true;
-            if (body && EnforcerAssets.BreacherShotBuff && !body.HasBuff(EnforcerAssets.BreacherShotBuff))
-                body.AddBuff(EnforcerAssets.BreacherShotBuff);
+            BuffCount.Set(body, EnforcerAssets.BreacherShotBuff, 1);
         }
 
         public bool ConsumeBreacherShot()
         {
             if (!breacherShotPending) return false;
             breacherShotPending = false;
-            if (body && EnforcerAssets.BreacherShotBuff && body.HasBuff(EnforcerAssets.BreacherShotBuff))
-                body.RemoveBuff(EnforcerAssets.BreacherShotBuff);
+            BuffCount.Set(body, EnforcerAssets.BreacherShotBuff, 0);
             return true;
         }
 
@@ -106,10 +104,7 @@ namespace EnforcerAlts.Components
         {
             retaliationStacks = Mathf.Clamp(stacks, 0, Config.MaxRetaliationStacks.Value);
             if (retaliationStacks == 0) decayProgress = 0f;
-            BuffDef buff = EnforcerAssets.RetaliationBuff;
-            if (!body || !buff) return;
-            while (body.GetBuffCount(buff) < retaliationStacks) body.AddBuff(buff);
-            while (body.GetBuffCount(buff) > retaliationStacks) body.RemoveBuff(buff);
+            BuffCount.Set(body, EnforcerAssets.RetaliationBuff, retaliationStacks);
         }
     }
 }

@@ -58,13 +58,6 @@ namespace EnforcerAlts.Components
             SyncBuff();
         }
 
-        private void SyncBuff()
-        {
-            BuffDef buff = EnforcerAssets.LaserChargeBuff;
-            if (!body || !buff) return;
-            int shown = Mathf.FloorToInt(stacks + 0.001f);
-            while (body.GetBuffCount(buff) < shown) body.AddBuff(buff);
-            while (body.GetBuffCount(buff) > shown) body.RemoveBuff(buff);
-        }
+        private void SyncBuff() => BuffCount.Set(body, EnforcerAssets.LaserChargeBuff, Mathf.FloorToInt(stacks + 0.001f));
     }
 }

@@ -58,7 +58,7 @@ namespace EnforcerAlts.Components
             nextStackTime = Time.time + Config.RevitalizingStackCooldown.Value;
             stacks++;
             if (stacks == 1) healTime = Time.time + Config.RevitalizingHealDuration.Value;
-            if (body && EnforcerAssets.RevitalizingBuff) body.AddBuff(EnforcerAssets.RevitalizingBuff);
+            BuffCount.Set(body, EnforcerAssets.RevitalizingBuff, stacks);
             EnforcerAltsPlugin.DebugLog($"Revitalizing stack {stacks}/{MaxStacks}");
         }
 
@@ -69,18 +69,10 @@ namespace EnforcerAlts.Components
             float amount = body.maxHealth * HealPerStack * stacks;
             if (body.healthComponent) body.healthComponent.Heal(amount, default(ProcChainMask), true);
             EnforcerAltsPlugin.DebugLog($"Revitalizing heal: stacks={stacks} amount={amount:0.0}");
-            while (EnforcerAssets.RevitalizingBuff && body.HasBuff(EnforcerAssets.RevitalizingBuff))
-                body.RemoveBuff(EnforcerAssets.RevitalizingBuff);
             stacks = 0;
+            BuffCount.Set(body, EnforcerAssets.RevitalizingBuff, 0);
         }
 
-        private void SyncWard()
-        {
-            BuffDef ward = EnforcerAssets.WardActiveBuff;
-            if (!body || !ward) return;
-            bool shown = fieldsInside > 0 || LingerActive;
-            if (shown && !body.HasBuff(ward)) body.AddBuff(ward);
-            else if (!shown && body.HasBuff(ward)) body.RemoveBuff(ward);
-        }
+        private void SyncWard() => BuffCount.Set(body, EnforcerAssets.WardActiveBuff, fieldsInside > 0 || LingerActive ? 1 : 0);
     }
 }
