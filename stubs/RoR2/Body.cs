@@ -209,11 +209,7 @@ namespace RoR2
         public void AddTimedBuff(BuffDef def, float duration)
         {
             if (!def) return;
-            if (!def.canStack && HasBuff(def))
-            {
-                for (int i = 0; i < timedBuffs.Count; i++)
-                    if (timedBuffs[i].def == def) { timedBuffs[i] = (def, Mathf.Max(timedBuffs[i].timer, duration)); return; }
-            }
+            if (!def.canStack && HasBuff(def) && RefreshTimedBuff(def, duration)) return;
             AddBuff(def);
             timedBuffs.Add((def, duration));
         }
@@ -222,9 +218,16 @@ namespace RoR2
         public void AddTimedBuff(BuffDef def, float duration, int maxStacks)
         {
             if (!def) return;
-            if (GetBuffCount(def) < maxStacks || !def.canStack && !HasBuff(def)) { AddTimedBuff(def, duration); return; }
+            if (GetBuffCount(def) < maxStacks || !def.canStack && !HasBuff(def)) AddTimedBuff(def, duration);
+            else RefreshTimedBuff(def, duration);
+        }
+
+        /// <summary>Extends the first timed stack of the buff to at least the duration; false when there is none.</summary>
+        private bool RefreshTimedBuff(BuffDef def, float duration)
+        {
             for (int i = 0; i < timedBuffs.Count; i++)
-                if (timedBuffs[i].def == def) { timedBuffs[i] = (def, Mathf.Max(timedBuffs[i].timer, duration)); return; }
+                if (timedBuffs[i].def == def) { timedBuffs[i] = (def, Mathf.Max(timedBuffs[i].timer, duration)); return true; }
+            return false;
         }
 
         public IEnumerable<(BuffDef def, int count)> ActiveBuffs() => buffs.Where(b => b.Value > 0).Select(b => (b.Key, b.Value));

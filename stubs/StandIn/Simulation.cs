@@ -41,8 +41,6 @@ namespace StandIn
             if (b && b.awoken && !b.started) { b.started = true; Send(b, "Start"); }
         }
 
-        internal static bool Started(MonoBehaviour b) { EnsureStarted(b); return b; }
-
         internal static void ScheduleDestroy(Object obj, float at) => pendingDestroys.Add((obj, at));
 
         private static IEnumerable<MonoBehaviour> LiveScripts() =>
@@ -56,10 +54,7 @@ namespace StandIn
             Time.time += Time.fixedDeltaTime;
             Time.deltaTime = Time.fixedDeltaTime;
             Time.frameCount++;
-            foreach (MonoBehaviour b in LiveScripts())
-            {
-                if (b.enabled) EnsureStarted(b);
-            }
+            foreach (MonoBehaviour b in LiveScripts()) EnsureStarted(b);
             Run("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
             Run("Update");

@@ -220,8 +220,7 @@ namespace UnityEngine
                         Collider other = moving == ra ? b : a;
                         Collider mine = moving == ra ? a : b;
                         if (moving && !other.attachedRigidbody) PushOut(moving, mine, other);
-                        var collision = new Collision { collider = other, relativeVelocity = moving ? moving.velocity : Vector3.zero };
-                        Tell(mine, "OnCollisionEnter", other, collision);
+                        Tell(mine, "OnCollisionEnter", new Collision { collider = other, relativeVelocity = moving ? moving.velocity : Vector3.zero });
                     }
                 }
             }
@@ -241,14 +240,18 @@ namespace UnityEngine
             rb.transform.position += n * Mathf.Max(0f, r - Vector3.Distance(c, p));
         }
 
-        private static void Tell(Collider self, string message, Collider other, Collision collision = null)
+        private static void Tell(Collider self, string message, object argument)
         {
             var targets = new HashSet<GameObject> { self.gameObject };
             Rigidbody rb = self.attachedRigidbody;
             if (rb) targets.Add(rb.gameObject);
             foreach (GameObject go in targets)
                 foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
-                    if (mb && mb.enabled && StandIn.Simulation.Started(mb)) StandIn.Simulation.Send(mb, message, collision != null ? (object)new Collision { collider = other, relativeVelocity = collision.relativeVelocity } : other);
+                {
+                    if (!mb || !mb.enabled) continue;
+                    StandIn.Simulation.EnsureStarted(mb);
+                    if (mb) StandIn.Simulation.Send(mb, message, argument);
+                }
         }
     }
 }
