@@ -125,7 +125,7 @@ namespace EnforcerAlts
 
         /// <summary>
         /// Server-only damage for marked slugs, applied after orig. Each health component takes
-        /// damage at most once per slug, and the owner is never hit.
+        /// damage at most once per slug, and the owner and its allies are never hit.
         /// </summary>
         private static void ProjectileImpactExplosion_OnProjectileImpact(On.RoR2.Projectile.ProjectileImpactExplosion.orig_OnProjectileImpact orig, ProjectileImpactExplosion self, ProjectileImpactInfo impactInfo)
         {
@@ -144,6 +144,9 @@ namespace EnforcerAlts
             var pd = self.GetComponent<ProjectileDamage>();
             var attackerBody = controller && controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
             if (attackerBody && attackerBody.gameObject == hurt.healthComponent.gameObject) return;
+            // Allies of the owner are not damaged either.
+            var victimTeam = hurt.healthComponent.body ? hurt.healthComponent.body.teamComponent : null;
+            if (attackerBody && attackerBody.teamComponent && victimTeam && victimTeam.teamIndex == attackerBody.teamComponent.teamIndex) return;
             var info = new DamageInfo
             {
                 attacker = controller && controller.owner ? controller.owner : null,
@@ -159,6 +162,7 @@ namespace EnforcerAlts
             hurt.healthComponent.TakeDamage(info);
             // The damage is dealt here rather than by an explosion, so on-hit effects are
             // triggered by hand.
+            GlobalEventManager.instance.OnHitEnemy(info, hurt.healthComponent.gameObject);
             GlobalEventManager.instance.OnHitAll(info, hurt.healthComponent.gameObject);
             // Keeps the projectile alive after the impact so the slug can go on to pierce further
             // targets.

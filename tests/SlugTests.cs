@@ -26,6 +26,16 @@ namespace EnforcerAlts.Tests
         }
 
         [Fact]
+        public void SlugPassesThroughAlliesWithoutHarmingThem()
+        {
+            Do("loadout primary ENFORCERALTS_BREACHER_NAME", "spawn", "enemy ally 0 0 5", "enemy b 0 0 9", "aim 0 1 20", "press secondary");
+            Enemy("ally").teamComponent.teamIndex = Player.teamComponent.teamIndex;
+            Do("press primary", "wait 1");
+            Assert.Equal(480f, Enemy("ally").healthComponent.health, 2);
+            Assert.Equal(480f - Player.damage * 6f, Enemy("b").healthComponent.health, 2);
+        }
+
+        [Fact]
         public void WithoutAProjectilePrefabTheSlugIsAPiercingHitscan()
         {
             GameObject prefab = EnforcerAssets.SlugProjectilePrefab;

@@ -29,11 +29,15 @@ namespace EnforcerAlts.States
             if (hurtBox && hurtBox.healthComponent && hurtBox.healthComponent.alive)
             {
                 // Add fails on a repeat, so several hurtboxes of one body deal damage only once.
-                // The owner is recorded here too, and then skipped.
+                // The owner and its allies are recorded here too, and then skipped.
                 if (!hitBodies.Add(hurtBox.healthComponent))
                     return;
                 var owner = controller && controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
                 if (owner && owner.gameObject == hurtBox.healthComponent.gameObject)
+                    return;
+                // Allies of the owner are skipped too.
+                var victimTeam = hurtBox.healthComponent.body ? hurtBox.healthComponent.body.teamComponent : null;
+                if (owner && owner.teamComponent && victimTeam && victimTeam.teamIndex == owner.teamComponent.teamIndex)
                     return;
                 var info = new DamageInfo
                 {
@@ -48,6 +52,7 @@ namespace EnforcerAlts.States
                     damageType = dmg ? dmg.damageType : default
                 };
                 hurtBox.healthComponent.TakeDamage(info);
+                GlobalEventManager.instance.OnHitEnemy(info, hurtBox.healthComponent.gameObject);
                 GlobalEventManager.instance.OnHitAll(info, hurtBox.healthComponent.gameObject);
                 return;
             }

@@ -262,9 +262,11 @@ namespace EnforcerAlts.States
             }
 
             CharacterBody ownerBody = controller && controller.owner ? controller.owner.GetComponent<CharacterBody>() : null;
-            if (ownerBody && ownerBody.gameObject == healthComponent.gameObject)
+            TeamComponent targetTeam = healthComponent.body ? healthComponent.body.teamComponent : null;
+            if (ownerBody && (ownerBody.gameObject == healthComponent.gameObject
+                || ownerBody.teamComponent && targetTeam && targetTeam.teamIndex == ownerBody.teamComponent.teamIndex))
             {
-                // The owner is neither damaged nor bounced off.
+                // The owner and its allies are neither damaged nor bounced off.
                 return true;
             }
 
