@@ -160,7 +160,8 @@ namespace EnforcerAlts.States
 			base.OnEnter();
 			PlayAnimation("FullBody, Override", "KineticChargeExplode", "KineticChargeExplode.playbackRate", StateDuration, 0f);
 			Util.PlaySound("Play_DLC4_Char_Enforcer_KineticCharge_PreExplode", gameObject);
-			if (isAuthority) ApplyRage();
+			// Timed buffs, AI targets and the networked shields are the server's, so the rage is applied there.
+			if (NetworkServer.active) ApplyRage();
 		}
 
 		void ApplyRage()
@@ -265,9 +266,9 @@ namespace EnforcerAlts.States
 		public override void FixedUpdate()
 		{
 			base.FixedUpdate();
-			// Fires once, 0.3 s in. shockwaveRadius is set only by ApplyRage on the authority,
-			// which matches this guard.
-			if (isAuthority && !shockwaveSpawned && fixedAge >= ShockwaveDelay)
+			// Fires once, 0.3 s in. shockwaveRadius is set only by ApplyRage on the server, which
+			// matches this guard.
+			if (NetworkServer.active && !shockwaveSpawned && fixedAge >= ShockwaveDelay)
 			{
 				shockwaveSpawned = true;
 				SpawnShockwave(shockwaveRadius);

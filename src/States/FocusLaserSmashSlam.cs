@@ -9,7 +9,8 @@ namespace EnforcerAlts.States
 {
     /// <summary>
     /// Landing of the leap: keeps the character still, fires one blast at 0.1 s, logs knockback at
-    /// 0.45 s and returns to main at 0.8 s. All gameplay actions run on authority only.
+    /// 0.45 s and returns to main at 0.8 s. The authority moves the character and ends the state;
+    /// the blast, slow and knockback run on the server, at the landing point the authority sent.
     /// </summary>
     public class FocusLaserSmashSlam : BaseCharacterMain
     {
@@ -74,7 +75,7 @@ namespace EnforcerAlts.States
                 characterMotor.velocity = Vector3.zero;
             }
 
-            if (isAuthority && !shockwaveSpawned && fixedAge >= ShockwaveDelay)
+            if (NetworkServer.active && !shockwaveSpawned && fixedAge >= ShockwaveDelay)
             {
                 // Set before spawning so the shockwave fires once even though FixedUpdate keeps
                 // running.
@@ -84,7 +85,7 @@ namespace EnforcerAlts.States
 
             // Measured 0.35 s after the force so the logged distance shows how far enemies really
             // travelled.
-            if (isAuthority && shockwaveSpawned && !knockbackChecked && fixedAge >= 0.45f)
+            if (NetworkServer.active && shockwaveSpawned && !knockbackChecked && fixedAge >= 0.45f)
             {
                 knockbackChecked = true;
                 LogKnockbackResults();
