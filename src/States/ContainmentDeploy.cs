@@ -11,6 +11,8 @@ namespace EnforcerAlts.States
 {
     public class ContainmentDeploy : BaseSkillState
     {
+        private static GameObject nodePrefab;
+
         public override void OnEnter()
         {
             base.OnEnter();
@@ -55,20 +57,30 @@ namespace EnforcerAlts.States
                 target = snap.point;
             }
 
-            var go = new GameObject("ContainmentNode");
-            go.layer = LayerIndex.projectile.intVal;
+            if (!nodePrefab)
+            {
+                // Built once, inactive, and registered as a network prefab, so that clients can
+                // create the node the server spawns.
+                var template = new GameObject("ContainmentNode");
+                template.SetActive(false);
+                template.layer = LayerIndex.projectile.intVal;
+                template.AddComponent<NetworkIdentity>();
+                template.AddComponent<NetworkTransform>();
+                var rb = template.AddComponent<Rigidbody>();
+                rb.isKinematic = false;
+                rb.useGravity = true;
+                rb.drag = 0f;
+                rb.collisionDetectionMode = CollisionDetectionMode.Continuous;
+                var col = template.AddComponent<SphereCollider>();
+                col.radius = 0.5f;
+                template.AddComponent<ContainmentNode>();
+                nodePrefab = PrefabAPI.InstantiateClone(template, "ContainmentNode", true);
+                nodePrefab.SetActive(true);
+                UnityEngine.Object.Destroy(template);
+            }
             // The node starts at the body's core. target and speed are passed to ContainmentNode.
-            go.transform.position = base.characterBody.corePosition;
-            go.AddComponent<NetworkIdentity>();
-            go.AddComponent<NetworkTransform>();
-            var rb = go.AddComponent<Rigidbody>();
-            rb.isKinematic = false;
-            rb.useGravity = true;
-            rb.drag = 0f;
-            rb.collisionDetectionMode = CollisionDetectionMode.Continuous;
-            var col = go.AddComponent<SphereCollider>();
-            col.radius = 0.5f;
-            var node = go.AddComponent<ContainmentNode>();
+            var go = UnityEngine.Object.Instantiate(nodePrefab, base.characterBody.corePosition, Quaternion.identity);
+            var node = go.GetComponent<ContainmentNode>();
             node.owner = base.characterBody.gameObject;
             node.ownerTeam = base.characterBody.teamComponent.teamIndex;
             node.radius = Core.Config.FieldRadius.Value;

@@ -282,6 +282,8 @@ namespace EnforcerAlts.States
 	// Launches a containment node toward the aimed point, capped at 35 m horizontally, where it deploys its field.
 	public class ContainmentDeploy : BaseSkillState
 	{
+		static GameObject nodePrefab;
+
 		public override void OnEnter()
 		{
 			base.OnEnter();
@@ -310,14 +312,24 @@ namespace EnforcerAlts.States
 			// Snap to the floor under that XZ so the orb does not end mid-air then drop.
 			if (Physics.Raycast(target + Vector3.up * 20f, Vector3.down, out RaycastHit floorHit, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
 				target = floorHit.point;
-			GameObject node = new GameObject("ContainmentNode") { layer = LayerIndex.projectile.intVal, transform = { position = characterBody.corePosition } };
-			// A NetworkIdentity must exist before NetworkServer.Spawn.
-			node.AddComponent<NetworkIdentity>();
-			node.AddComponent<NetworkTransform>();
-			Rigidbody rb = node.AddComponent<Rigidbody>();
-			rb.isKinematic = false; rb.useGravity = true; rb.drag = 0f; rb.collisionDetectionMode = CollisionDetectionMode.Continuous;
-			node.AddComponent<SphereCollider>().radius = 0.5f;
-			ContainmentNode cn = node.AddComponent<ContainmentNode>();
+			if (!nodePrefab)
+			{
+				// Built once, inactive, and registered as a network prefab, so that clients can create
+				// the node the server spawns. A NetworkIdentity must exist before NetworkServer.Spawn.
+				GameObject template = new GameObject("ContainmentNode") { layer = LayerIndex.projectile.intVal };
+				template.SetActive(false);
+				template.AddComponent<NetworkIdentity>();
+				template.AddComponent<NetworkTransform>();
+				Rigidbody rb = template.AddComponent<Rigidbody>();
+				rb.isKinematic = false; rb.useGravity = true; rb.drag = 0f; rb.collisionDetectionMode = CollisionDetectionMode.Continuous;
+				template.AddComponent<SphereCollider>().radius = 0.5f;
+				template.AddComponent<ContainmentNode>();
+				nodePrefab = PrefabAPI.InstantiateClone(template, "ContainmentNode", true);
+				nodePrefab.SetActive(true);
+				Destroy(template);
+			}
+			GameObject node = UnityEngine.Object.Instantiate(nodePrefab, characterBody.corePosition, Quaternion.identity);
+			ContainmentNode cn = node.GetComponent<ContainmentNode>();
 			cn.owner = gameObject; cn.ownerTeam = characterBody.teamComponent.teamIndex;
 			cn.radius = Config.FieldRadius.Value; cn.expansionTime = Config.FieldExpansionTime.Value;
 			cn.duration = Config.FieldDuration.Value; cn.weakenDuration = Config.FieldWeakenDuration.Value;
