@@ -20,8 +20,8 @@ namespace EnforcerAlts.States
     {
         private float damageMultiplier = 1f;
         /// <summary>
-        /// Read from the body state after base.OnEnter, then applied to min and max spread in
-        /// ModifyBullet.
+        /// Read from the body state before base.OnEnter fires the bullets, then applied to min and
+        /// max spread in ModifyBullet.
         /// </summary>
         private float spreadMultiplier = 1f;
         private static GameObject scaledTracerPrefab;
@@ -48,11 +48,15 @@ namespace EnforcerAlts.States
                 tracerEffectPrefab.transform.localScale = Vector3.one*0.5f;
             }
             this.hitEffectPrefab = TryLoad("RoR2/DLC4/Enforcer/EnforcerRiotShotgunHit.prefab");
+            var bodyState = characterBody ? characterBody.GetComponent<EnforcerAlts.Components.EnforcerBodyState>() : null;
+            if (bodyState)
+            {
+                spreadMultiplier = bodyState.BreacherSpreadMultiplier;
+            }
             // base handles FireBullets
             base.OnEnter();
             EnforcerAltsPlugin.DebugLog($"BreacherShot fired: bullets={this.bulletCount} coeff={this.damageCoefficient}");
 
-            var bodyState = characterBody ? characterBody.GetComponent<EnforcerAlts.Components.EnforcerBodyState>() : null;
             if (bodyState)
             {
                 // duration is computed by the base state. Fall back to baseDuration when it is not
@@ -61,7 +65,6 @@ namespace EnforcerAlts.States
                 bodyState.RegisterBreacherShot(effDuration);
                 EnforcerAltsPlugin.DebugLog($"Breacher shot: count {bodyState.breacherShotCount}");
                 damageMultiplier = 1f;
-                spreadMultiplier = bodyState.BreacherSpreadMultiplier;
             }
         }
 

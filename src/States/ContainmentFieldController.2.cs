@@ -177,7 +177,8 @@ namespace EnforcerAlts.States
                         continue;
                     if (IsRequiredByOther(comp, all))
                         continue;
-                    UnityEngine.Object.Destroy(comp);
+                    // Destroyed at once, so a stripped requirer no longer holds back what it required.
+                    UnityEngine.Object.DestroyImmediate(comp);
                     removedThisPass = true;
                 }
                 if (!removedThisPass)
@@ -295,10 +296,11 @@ namespace EnforcerAlts.States
                                 revitalizedBodies.Add(body);
                             }
                         }
-                        else if (hasBuff)
+                        // Only a field that covered the body takes its buff away, so a field the
+                        // player never entered leaves the buff of another one alone.
+                        else if (hasBuff && playerLingerUntil.TryGetValue(body, out var until))
                         {
-                            var stillLingering = playerLingerUntil.TryGetValue(body, out var until) &&
-                                                 Time.time < until;
+                            var stillLingering = Time.time < until;
                             if (!stillLingering)
                             {
                                 body.RemoveBuff(EnforcerAssets.RevitalizingBuff);

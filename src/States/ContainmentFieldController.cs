@@ -179,7 +179,8 @@ namespace EnforcerAlts.States
                         || c is LightIntensityCurve || c is FlickerLight || c is Billboard || c is TeamAreaIndicator
                         || c is TeamFilter || c is NetworkIdentity) continue;
                     if (IsRequiredByOther(c, components)) continue;
-                    UnityEngine.Object.Destroy(c);
+                    // Destroyed at once, so a stripped requirer no longer holds back what it required.
+                    UnityEngine.Object.DestroyImmediate(c);
                     removed = true;
                 }
                 if (!removed) break;
