@@ -111,7 +111,6 @@ namespace EnforcerAlts
                 if (!controller.GetComponent<States.SlugMarker>())
                 {
                     controller.gameObject.AddComponent<States.SlugMarker>();
-                    controller.transform.localScale *= 1f; // Bullet in slug mode
                 }
                 var cols = controller.GetComponentsInChildren<Collider>();
                 foreach (var col in cols)

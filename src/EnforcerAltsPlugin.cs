@@ -99,7 +99,6 @@ namespace EnforcerAlts
                 if (!controller.GetComponent<SlugMarker>())
                 {
                     controller.gameObject.AddComponent<SlugMarker>();
-                    controller.transform.localScale *= 1f;
                 }
 
                 // Every child collider becomes a trigger, not only the root one.

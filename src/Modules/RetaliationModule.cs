@@ -182,32 +182,32 @@ namespace EnforcerAlts.Modules
 
             int retaliationStacks = state.ConsumeRetaliation();
             // Below the configured minimum there is no shockwave and no barrier.
-            if (retaliationStacks < EnforcerAlts.Core.Config.RetaliationMinStacks.Value)
+            if (retaliationStacks < Config.RetaliationMinStacks.Value)
                 return;
 
             if (!RetaliationEffectPrefab)
             {
                 // Loaded on the first shockwave. If the load fails it is retried next time, and
                 // the blast still fires without the visual.
-                RetaliationEffectPrefab = EnforcerAssets.TryLoad(new[] { "RoR2/DLC4/Enforcer/EnfKineticChargeExplosionVFX.prefab" });
+                RetaliationEffectPrefab = EnforcerAssets.TryLoad("RoR2/DLC4/Enforcer/EnfKineticChargeExplosionVFX.prefab");
             }
 
             // Example: min 3, stacks 5 gives extra 2. With base 4 and 0.5 per extra stack, damage
             // is 5 times body damage.
-            int extraStacks = Mathf.Max(0, retaliationStacks - EnforcerAlts.Core.Config.RetaliationMinStacks.Value);
+            int extraStacks = Mathf.Max(0, retaliationStacks - Config.RetaliationMinStacks.Value);
             float damage = body.damage *
-                           (EnforcerAlts.Core.Config.RetaliationBaseDamage.Value +
-                                       extraStacks * EnforcerAlts.Core.Config.RetaliationDamagePerExtraStack.Value);
+                           (Config.RetaliationBaseDamage.Value +
+                                       extraStacks * Config.RetaliationDamagePerExtraStack.Value);
 
             var procMask = new ProcChainMask();
             ProcTypeAPI.AddModdedProc(ref procMask, RetaliationProc);
 
             // A little tweak in scale; at exactly the minimum stacks the radius stays the base radius.
-            float radiusScale = 1f + (extraStacks * EnforcerAlts.Core.Config.RetaliationRadiusPerExtraStack.Value);
+            float radiusScale = 1f + (extraStacks * Config.RetaliationRadiusPerExtraStack.Value);
 
             
             EnforcerAltsPlugin.DebugLog($"Retaliation shockwave: stacks={retaliationStacks} extra={extraStacks} damage={damage:0.0} " +
-                $"radius={EnforcerAlts.Core.Config.RetaliationRadius.Value * radiusScale:0.0} barrier={body.maxHealth * EnforcerAlts.Core.Config.RetaliationBarrierPerStack.Value * retaliationStacks:0.0}");
+                $"radius={Config.RetaliationRadius.Value * radiusScale:0.0} barrier={body.maxHealth * Config.RetaliationBarrierPerStack.Value * retaliationStacks:0.0}");
 
             // Force grows 5 per stack, so 5 stacks gives 49. With no falloff, every target in the
             // radius takes full damage. The owner is never hit.
@@ -217,7 +217,7 @@ namespace EnforcerAlts.Modules
                 inflictor = body.gameObject,
                 teamIndex = body.teamComponent.teamIndex,
                 position = body.corePosition,
-                radius = EnforcerAlts.Core.Config.RetaliationRadius.Value * radiusScale,
+                radius = Config.RetaliationRadius.Value * radiusScale,
                 baseDamage = damage,
                 baseForce = 24f + retaliationStacks * 5f,
                 bonusForce = Vector3.up * 3f,
@@ -243,7 +243,7 @@ namespace EnforcerAlts.Modules
 
             // Barrier counts all stacks, not just extra ones. Example: maxHealth 200, 0.02 per
             // stack, 5 stacks gives 20.
-            body.healthComponent.AddBarrier(body.maxHealth * EnforcerAlts.Core.Config.RetaliationBarrierPerStack.Value * retaliationStacks);
+            body.healthComponent.AddBarrier(body.maxHealth * Config.RetaliationBarrierPerStack.Value * retaliationStacks);
 
           
         }
@@ -341,8 +341,8 @@ namespace EnforcerAlts.Modules
                     float incomingDamage = damageInfo.damage;
 
                     float reduction =
-                        Mathf.Clamp01(state.retaliationStacks / (float)EnforcerAlts.Core.Config.MaxRetaliationStacks.Value) *
-                        Mathf.Clamp01(EnforcerAlts.Core.Config.RetaliationMaxDr.Value);
+                        Mathf.Clamp01(state.retaliationStacks / (float)Config.MaxRetaliationStacks.Value) *
+                        Mathf.Clamp01(Config.RetaliationMaxDr.Value);
 
                     damageInfo.damage *= 1f - reduction;
 

@@ -81,7 +81,7 @@ namespace EnforcerAlts.States
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (characterBody) characterBody.SetAimTimer(0.5f);
+            if (characterBody) characterBody.SetAimTimer(LaserHoldDuration);
             UpdateBeam();
             if (!isAuthority) return;
             burstElapsed += Time.fixedDeltaTime;
@@ -291,7 +291,7 @@ namespace EnforcerAlts.States
 
         public override void OnExit()
         {
-            if (laserBeam) EntityStates.EntityState.Destroy(laserBeam.gameObject);
+            if (laserBeam) Destroy(laserBeam.gameObject);
             if (weaponPose) Destroy(weaponPose);
             if (characterBody) characterBody.alwaysAim = previousAlwaysAim;
             Animator animator = GetModelAnimator();

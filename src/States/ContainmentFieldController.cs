@@ -79,20 +79,20 @@ namespace EnforcerAlts.States
             controller.duration = duration;
             if (areaPrefab)
             {
-                GameObject v = UnityEngine.Object.Instantiate(areaPrefab, point, Quaternion.identity);
+                GameObject fieldVisual = UnityEngine.Object.Instantiate(areaPrefab, point, Quaternion.identity);
                 // Scale is radius / 30. For example, a radius of 15 gives a scale of 0.5.
-                v.transform.localScale = Vector3.one * (radius / 30f);
-                StripNonVisualComponents(v);
+                fieldVisual.transform.localScale = Vector3.one * (radius / 30f);
+                StripNonVisualComponents(fieldVisual);
                 // The owner's team goes on the kept TeamFilter, which the team area indicator
                 // uses.
-                TeamFilter tf = v.GetComponent<TeamFilter>();
+                TeamFilter tf = fieldVisual.GetComponent<TeamFilter>();
                 if (tf) tf.teamIndex = ownerTeam;
                 // The visual is networked only when the prefab carries a NetworkIdentity.
                 // Otherwise it exists only on the machine that spawned it.
-                if (v.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(v);
-                controller.SetVisual(v);
-                EnforcerAltsPlugin.DebugLog($"Containment field visual ready: renderers={v.GetComponentsInChildren<Renderer>(true).Length} " +
-                    $"particles={v.GetComponentsInChildren<ParticleSystem>(true).Length} team={ownerTeam}");
+                if (fieldVisual.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(fieldVisual);
+                controller.SetVisual(fieldVisual);
+                EnforcerAltsPlugin.DebugLog($"Containment field visual ready: renderers={fieldVisual.GetComponentsInChildren<Renderer>(true).Length} " +
+                    $"particles={fieldVisual.GetComponentsInChildren<ParticleSystem>(true).Length} team={ownerTeam}");
             }
             else
             {
@@ -322,10 +322,9 @@ namespace EnforcerAlts.States
 
         private bool IsEnemy(CharacterBody body)
         {
-            TeamIndex ownerTeamIndex = ownerTeam;
             // Dead bodies, the owner's team and Neutral are never treated as enemies.
             return body && body.healthComponent && body.teamComponent && body.healthComponent.alive
-                && body.teamComponent.teamIndex != ownerTeamIndex && body.teamComponent.teamIndex != TeamIndex.Neutral;
+                && body.teamComponent.teamIndex != ownerTeam && body.teamComponent.teamIndex != TeamIndex.Neutral;
         }
 
         private void ApplyWeaken(CharacterBody body)

@@ -113,7 +113,7 @@ namespace EnforcerAlts.States
 		// Logs the hit and applies the default bullet hit handling.
 		bool PierceHit(BulletAttack attack, ref BulletAttack.BulletHit hit)
 		{
-			EnforcerAltsPlugin.DebugLog("BreacherSlug hit: " + (hit.entityObject as GameObject)?.name);
+			EnforcerAltsPlugin.DebugLog("BreacherSlug hit: " + hit.entityObject?.name);
 			BulletAttack.defaultHitCallback(attack, ref hit);
 			return true;
 		}
@@ -298,10 +298,10 @@ namespace EnforcerAlts.States
 				target = hit.point;
 			else
 			{
-				Vector3 pt = aim.GetPoint(35f);
-				if (Physics.Raycast(pt + Vector3.up * 30f, Vector3.down, out RaycastHit hit2, 60f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-					target = hit2.point;
-				else target = pt;
+				Vector3 aimPoint = aim.GetPoint(35f);
+				if (Physics.Raycast(aimPoint + Vector3.up * 30f, Vector3.down, out RaycastHit groundHit, 60f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+					target = groundHit.point;
+				else target = aimPoint;
 			}
 			Vector3 toTarget = target - characterBody.corePosition;
 			Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);
