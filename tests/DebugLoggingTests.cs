@@ -8,7 +8,7 @@ namespace EnforcerAlts.Tests
     public class DebugLoggingTests : GameTest
     {
         [Fact]
-        public void JobLogLinesAppearOnlyWithDebugLogging()
+        public void ShotLogLinesAppearOnlyWithDebugLogging()
         {
             var lines = new List<string>();
             void Collect(string line) => lines.Add(line);

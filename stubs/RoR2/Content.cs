@@ -235,7 +235,7 @@ namespace RoR2.Projectile
         }
     }
 
-    /// <summary>The grenade's explosion on impact; no job fires the vanilla grenade.</summary>
+    /// <summary>The grenade's explosion on impact; the plug-in never fires the vanilla grenade.</summary>
     public class ProjectileImpactExplosion : MonoBehaviour { }
 
     public struct FireProjectileInfo
